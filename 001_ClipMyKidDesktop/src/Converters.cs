@@ -4,7 +4,6 @@ using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using ClipMyKid.Core;
 
 namespace ClipMyKid.Desktop;
 

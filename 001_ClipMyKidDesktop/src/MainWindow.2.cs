@@ -196,7 +196,7 @@ namespace ClipMyKid.Desktop
                 // end-of-stream on the first read.
                 if (_currentPlayheadSeconds >= _totalDurationSeconds - 0.3)
                 {
-                    SeekToTimestamp(0, renderStaticFrame: false);
+                    SeekToTimestamp(0, runLiveSingleFrameAnalysis: false);
                 }
                 StartPlayback();
             }
@@ -220,13 +220,13 @@ namespace ClipMyKid.Desktop
         private void BtnStepBack_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
             StopPlayback();
-            SeekToTimestamp(_currentPlayheadSeconds - 3.0, renderStaticFrame: true);
+            SeekToTimestamp(_currentPlayheadSeconds - 3.0, runLiveSingleFrameAnalysis: true);
         }
 
         private void BtnStepForward_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
             StopPlayback();
-            SeekToTimestamp(_currentPlayheadSeconds + 3.0, renderStaticFrame: true);
+            SeekToTimestamp(_currentPlayheadSeconds + 3.0, runLiveSingleFrameAnalysis: true);
         }
 
         private void BtnPrevPlay_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
@@ -262,7 +262,7 @@ namespace ClipMyKid.Desktop
                 _suppressSelectionSeek = false;
             }
 
-            SeekToTimestamp(clip.StartSeconds, renderStaticFrame: false);
+            SeekToTimestamp(clip.StartSeconds, runLiveSingleFrameAnalysis: false);
             // The stop time is set after the seek, so the tick handler compares against the new
             // clip's end.
             _activeClipStopSeconds = clip.EndSeconds;
@@ -285,7 +285,7 @@ namespace ClipMyKid.Desktop
             // While playing, selecting a clip does not seek, so playback continues uninterrupted.
             if (ClipsListBox.SelectedItem is DetectedClip clip && !_isPlaying)
             {
-                SeekToTimestamp(clip.PeakTimestampSeconds, renderStaticFrame: true);
+                SeekToTimestamp(clip.PeakTimestampSeconds, runLiveSingleFrameAnalysis: true);
             }
         }
 
@@ -708,7 +708,7 @@ namespace ClipMyKid.Desktop
             e.Pointer.Capture(Timeline);
             
             double targetTime = Timeline.TimeAt(e.GetPosition(Timeline).X);
-            SeekToTimestamp(targetTime, renderStaticFrame: true);
+            SeekToTimestamp(targetTime, runLiveSingleFrameAnalysis: true);
         }
     }
 }

@@ -3,8 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Platform.Storage;
-using ClipMyKid.Core.Services;
-using OpenCvSharp;
 
 namespace ClipMyKid.Desktop;
 

@@ -27,7 +27,7 @@ public partial class MainWindow : Avalonia.Controls.Window
     {
         if (!_isScrubbingTimeline) return;
         double t = Timeline.TimeAt(e.GetPosition(Timeline).X);
-        SeekToTimestamp(t, snapToClip: false);
+        SeekToTimestamp(t, runLiveSingleFrameAnalysis: false);
     }
 
     private void Timeline_PointerReleased(object? sender, PointerReleasedEventArgs e)
@@ -36,7 +36,7 @@ public partial class MainWindow : Avalonia.Controls.Window
         _isScrubbingTimeline = false;
         e.Pointer.Capture(null);
         double t = Timeline.TimeAt(e.GetPosition(Timeline).X);
-        SeekToTimestamp(t, snapToClip: true);
+        SeekToTimestamp(t, runLiveSingleFrameAnalysis: true);
     }
 
     #endregion
@@ -177,8 +177,8 @@ public partial class MainWindow : Avalonia.Controls.Window
     {
         var options = new ReelOptions
         {
-            Format = RbFormatSquare.IsChecked == true ? ReelFormat.Square
-                   : (RbFormatLandscape.IsChecked == true ? ReelFormat.Landscape : ReelFormat.Phone),
+            Format = RbFormatSquare.IsChecked == true ? ReelFormat.Square11
+                   : (RbFormatLandscape.IsChecked == true ? ReelFormat.Landscape : ReelFormat.Vertical916),
             TitleCard = ChkReelTitle.IsChecked == true,
             KidSpotlight = ChkReelSpotlight.IsChecked == true,
             SlowMoReplay = ChkReelSlowMo.IsChecked == true,
@@ -239,7 +239,7 @@ public partial class MainWindow : Avalonia.Controls.Window
     private DateTime ParseGameDate() => DateTime.TryParse(TxtGameDate.Text, out var d) ? d.Date : DateTime.Today;
 
     private static string FormatTag(ReelFormat f) => f switch
-    { ReelFormat.Phone => "Phone", ReelFormat.Square => "Square", _ => "Wide" };
+    { ReelFormat.Vertical916 => "Phone", ReelFormat.Square11 => "Square", _ => "Wide" };
 
     private static string SafeName(string input)
     {
@@ -307,7 +307,7 @@ public partial class MainWindow : Avalonia.Controls.Window
         (_profile.PreRollSeconds, _profile.PostRollSeconds) = sport switch
         {
             SportType.Basketball => (2.0, 1.5),
-            SportType.Baseball => (2.0, 4.0),
+            SportType.BaseballDiamond => (2.0, 4.0),
             SportType.Hockey => (1.5, 2.0),
             _ => (1.5, 2.0)
         };
@@ -327,7 +327,7 @@ public partial class MainWindow : Avalonia.Controls.Window
             RadioButton rb = sport switch
             {
                 SportType.Basketball => RbSportBasketball,
-                SportType.Baseball => RbSportBaseball,
+                SportType.BaseballDiamond => RbSportBaseball,
                 SportType.Hockey => RbSportHockey,
                 _ => RbSportSoccer
             };

@@ -17,6 +17,8 @@ internal static class TestData
         // The folder must exist, or the runtime ignores the setting.
         var data = Directory.CreateDirectory(Path.Combine(Root, "data")).FullName;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        // The export folder lives under the home folder's Videos.
+        Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(Path.Combine(Root, "home")).FullName);
     }
 
     private static readonly Lazy<Task<string>> Demo = new(() =>
