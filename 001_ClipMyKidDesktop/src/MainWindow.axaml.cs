@@ -59,7 +59,7 @@ public partial class MainWindow : Window
             // UniformToFill crops the overflow, and the frame's ClipToBounds keeps the crop inside
             // its rounded corners.
             var thumb = new Image { Stretch = Stretch.UniformToFill };
-            thumb.Bind(Image.SourceProperty, new Binding("ThumbnailBytes") { Converter = bytesToBitmap });
+            thumb.Bind(Image.SourceProperty, new Binding("ThumbnailJpeg") { Converter = bytesToBitmap });
             thumbGrid.Children.Add(thumb);
 
             // Alpha 0xCC is 204/255, about 80% opaque, so the badge stays readable over bright
@@ -81,7 +81,7 @@ public partial class MainWindow : Window
                 FontWeight = FontWeight.Bold,
                 Foreground = new ImmutableSolidColorBrush(0xFFF8FAFC)
             };
-            durationText.Bind(TextBlock.TextProperty, new Binding("DurationLabel"));
+            durationText.Bind(TextBlock.TextProperty, new Binding("DurationFormatted"));
             durationBadge.Child = durationText;
 
             // Details column
@@ -103,9 +103,9 @@ public partial class MainWindow : Window
                 MinHeight = 22,
                 Padding = new Thickness(4, 0, 0, 0)
             };
-            exportCheck.Bind(CheckBox.IsCheckedProperty, new Binding("IsExported"));
+            exportCheck.Bind(CheckBox.IsCheckedProperty, new Binding("IsSelectedForExport") { Mode = BindingMode.TwoWay });
             // IsCheckedChanged fires on every IsChecked change, so the handler also runs when the
-            // binding pushes IsExported in as a row gets its item, not only on user clicks.
+            // binding pushes IsSelectedForExport in as a row gets its item, not only on user clicks.
             exportCheck.IsCheckedChanged += ClipExportCheck_Changed;
             header.Children.Add(exportCheck);
 
@@ -142,7 +142,7 @@ public partial class MainWindow : Window
                 Foreground = new ImmutableSolidColorBrush(0xFF38BDF8),
                 Margin = new Thickness(0, 3, 0, 3)
             };
-            timeText.Bind(TextBlock.TextProperty, new Binding("TimeRange"));
+            timeText.Bind(TextBlock.TextProperty, new Binding("TimeRangeFormatted"));
             // The font is set only when the resource exists as a FontFamily. Otherwise the default
             // font stays.
             if (this.FindResource("MonoFont") is FontFamily mono) timeText.FontFamily = mono;
@@ -158,7 +158,7 @@ public partial class MainWindow : Window
                 VerticalAlignment = VerticalAlignment.Center,
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
-            summaryText.Bind(TextBlock.TextProperty, new Binding("Summary"));
+            summaryText.Bind(TextBlock.TextProperty, new Binding("TriggerSummary"));
             summaryText.Bind(TextBlock.ForegroundProperty, new Binding("AccentHex") { Converter = hexToBrush });
             footer.Children.Add(summaryText);
 

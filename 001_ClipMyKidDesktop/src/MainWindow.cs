@@ -75,6 +75,8 @@ public partial class MainWindow : Window
                 or nameof(PlayerProfile.PlayerName) && IsLoaded)
                 UpdateTuningLabels();
         };
+        ClipsListBox.ItemTemplate = BuildClipRowTemplate();
+        CmbSavedKids.ItemTemplate = CreateItemTemplate();
         ClipsListBox.ItemsSource = _detectedClips;
         Timeline.Clips = _detectedClips;
 

@@ -40,6 +40,17 @@ public sealed class DetectedClip : INotifyPropertyChanged
     public string DurationFormatted => $"{DurationSeconds:0.0}s";
     public string TimeRangeFormatted => $"{FormatTime(StartSeconds)} – {FormatTime(EndSeconds)}";
 
+    private bool IsBookmark => TriggerSummary == "Parent bookmark";
+
+    /// <summary>What kind of play this is, for the clip card's badge.</summary>
+    public string KindLabel =>
+        IsBookmark ? "BOOKMARK" : HasOcrConfirmation ? "NUMBER" : HasHighAction ? "ACTION" : "VISUAL";
+
+    /// <summary>The card's accent, as the HUD colours it: gold for a number read (a parent's
+    /// bookmark counts as confirmed), emerald for ball action, sky for a visual track.</summary>
+    public string AccentHex =>
+        IsBookmark || HasOcrConfirmation ? "#F59E0B" : HasHighAction ? "#10B981" : "#38BDF8";
+
     public event PropertyChangedEventHandler? PropertyChanged;
 
     /// <summary>m:ss.f, or h:mm:ss.f from an hour on; negative times show as 0.</summary>
