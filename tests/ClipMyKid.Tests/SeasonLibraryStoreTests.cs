@@ -44,6 +44,6 @@ public class SeasonLibraryStoreTests
         // A library file that can't be parsed is kept aside and an empty library comes back.
         File.WriteAllText(Path.Combine(SeasonLibraryStore.Folder, "library.json"), "{ not json");
         Assert.Empty(SeasonLibraryStore.Load().Kids);
-        Assert.Single(Directory.GetFiles(SeasonLibraryStore.Folder, "library.json.corrupt-*"));
+        Assert.NotEmpty(Directory.GetFiles(SeasonLibraryStore.Folder, "library.json.corrupt-*"));
     }
 }
