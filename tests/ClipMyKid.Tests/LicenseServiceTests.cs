@@ -3,6 +3,7 @@ using ClipMyKid.Services;
 
 namespace ClipMyKid.Tests;
 
+[Collection("Season library")]
 public class LicenseServiceTests
 {
     [Fact]
