@@ -107,6 +107,11 @@ public class MainWindowTests
 
         window.ClipsListBox.SelectedItem = plays[1];
         Assert.Equal(DetectedClip.FormatTime(plays[1].PeakTimestampSeconds), window.TxtCurrentTime.Text);
+        // The diagnostics panel shows the scan's reading at the peak.
+        Assert.Contains("OCR Lock", window.TxtFrameReasonBadge.Text);
+        Assert.Equal($"{Math.Round(plays[1].PeakConfidence * 100):0}%", window.TxtCombinedScorePct.Text);
+        Assert.True(window.BarOcrScore.Value >= 0.62);
+        window.ChkShowHudOverlay.IsChecked = false;
         Click(window, "+3s");
         Assert.Equal(DetectedClip.FormatTime(plays[1].PeakTimestampSeconds + 3), window.TxtCurrentTime.Text);
 
@@ -285,5 +290,14 @@ public class MainWindowTests
         Assert.Contains("Video Load Error", await AnswerDialogAsync(window, "OK"));
         Assert.StartsWith("SidelineDemo_Kid12_Game.mp4", window.ActiveFileNameText.Text);
         window.Close();
+    }
+
+    [Fact]
+    public void OffWindowsAndMacTheBuiltInDigitTemplatesReadTheNumbers()
+    {
+        PlatformOcr.Install();
+
+        Assert.Equal("Built-in templates", PlatformOcr.Name);
+        Assert.Null(JerseyOcrRecognizer.PlatformTextReader);
     }
 }
