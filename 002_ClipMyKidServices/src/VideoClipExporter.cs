@@ -5,7 +5,7 @@ namespace ClipMyKid.Services;
 /// <summary>Runs the ffmpeg command-line tool found on PATH for the reel's final encode.</summary>
 public static class VideoClipExporter
 {
-    /// <summary>True when an executable ffmpeg is on PATH.</summary>
+    /// <summary>True when a file named ffmpeg is in one of the PATH folders.</summary>
     public static bool IsFfmpegAvailable() => FindOnPath("ffmpeg") is not null;
 
     /// <summary>Runs ffmpeg with these arguments; throws with the end of its error output when it fails.</summary>

@@ -10,14 +10,13 @@ internal static class TestData
 {
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "ClipMyKidTests_" + Environment.ProcessId);
 
-    /// <summary>Points the app's data folder (LocalApplicationData) at a temporary folder before any test runs.</summary>
+    /// <summary>Points the app's data folder and home (for the export folder) at a temporary folder before any test runs.</summary>
     [ModuleInitializer]
     internal static void UseTemporaryDataFolder()
     {
         // The folder must exist, or the runtime ignores the setting.
         var data = Directory.CreateDirectory(Path.Combine(Root, "data")).FullName;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-        // The export folder lives under the home folder's Videos.
         Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(Path.Combine(Root, "home")).FullName);
     }
 
