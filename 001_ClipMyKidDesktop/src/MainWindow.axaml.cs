@@ -27,13 +27,14 @@ public partial class MainWindow : Window
             var card = new Border
             {
                 Background = this.FindResource("BgCardBrush") as IBrush,
-                BorderBrush = this.FindResource("BorderSubtleBrush") as IBrush,
                 BorderThickness = new Thickness(1.5),
                 CornerRadius = new CornerRadius(10),
                 Padding = new Thickness(10),
                 Cursor = new Cursor(StandardCursorType.Hand)
             };
             card.Classes.Add("card");
+            // At style priority, so the selected-card style in App.axaml can replace this grey border.
+            card.SetValue(Border.BorderBrushProperty, this.FindResource("BorderSubtleBrush") as IBrush, BindingPriority.Style);
 
             // The 108 column leaves 4 px between the 104-wide thumbnail and the details margin.
             var layout = new Grid { ColumnDefinitions = new ColumnDefinitions("108,*") };

@@ -6,6 +6,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
+using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -105,7 +106,13 @@ public class MainWindowTests
         var window = await OpenMainWindowAsync();
         var plays = Plays(window);
 
+        window.ClipsListBox.SelectedItem = plays[0];
         window.ClipsListBox.SelectedItem = plays[1];
+        window.UpdateLayout();
+        // Only the selected card wears the emerald border.
+        IBrush? CardBorder(int i) => Find<Border>(window.ClipsListBox.ContainerFromIndex(i)!, b => b.Classes.Contains("card")).BorderBrush;
+        Assert.Equal(Color.Parse("#10B981"), ((ISolidColorBrush)CardBorder(1)!).Color);
+        Assert.NotEqual(Color.Parse("#10B981"), ((ISolidColorBrush)CardBorder(0)!).Color);
         Assert.Equal(DetectedClip.FormatTime(plays[1].PeakTimestampSeconds), window.TxtCurrentTime.Text);
         // The diagnostics panel shows the scan's reading at the peak.
         Assert.Contains("OCR Lock", window.TxtFrameReasonBadge.Text);
