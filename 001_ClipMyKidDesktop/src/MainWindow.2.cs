@@ -321,7 +321,10 @@ namespace ClipMyKid.Desktop
                 ThumbnailJpeg = bookmarkThumb ?? null
             };
 
-            _detectedClips.Add(newClip);
+            // The bookmark goes in start order, so previous/next play finds it in its place.
+            int at = 0;
+            while (at < _detectedClips.Count && _detectedClips[at].StartSeconds <= newClip.StartSeconds) at++;
+            _detectedClips.Insert(at, newClip);
             UpdateClipsSummaryBadge();
             RedrawTimeline();
             TxtStatusBar.Text = $"Added bookmarked play ({newClip.TimeRangeFormatted}).";

@@ -454,7 +454,7 @@ public partial class MainWindow : Avalonia.Controls.Window
             SeasonLibraryStore.Save(_library);
             ReloadLibrary();
             string partNote = game.VideoParts.Count > 1
-                ? $" (video {game.VideoParts.IndexOf(_currentVideoPath) + 1} of {game.VideoParts.Count} for this game)" : "";
+                ? $" (video {game.VideoParts.FindIndex(p => string.Equals(p, _currentVideoPath, StringComparison.OrdinalIgnoreCase)) + 1} of {game.VideoParts.Count} for this game)" : "";
             TxtStatusBar.Text = $"Saved {saved} plays to {kid.DisplayName}'s season: {game.DisplayName}{partNote}.";
         }
         catch (Exception ex)

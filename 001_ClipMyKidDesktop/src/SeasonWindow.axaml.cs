@@ -138,17 +138,23 @@ public partial class SeasonWindow : Window
             $"Remove \"{game.DisplayName}\" and its {game.Clips.Count} saved plays from the season library?\n\nYour video files are NOT deleted.",
             "Remove", "Cancel");
         if (!ok) return;
-        // The library is changed before the thumbnails are deleted. A thumbnail that cannot be
+        // The library is saved before the thumbnails are deleted. A thumbnail that cannot be
         // deleted is left in place and the removal still goes ahead.
+        var before = _library.Games.ToList();
         _library.Games.RemoveAll(g => g.Id == game.Id);
+        // A failed save puts the game back and keeps its thumbnails, so memory matches the disk.
+        try { SeasonLibraryStore.Save(_library); }
+        catch (Exception ex)
+        {
+            _library.Games = before;
+            await MessageDialog.InfoAsync(this, "Remove Failed", "Couldn't save the season library:\n" + ex.Message);
+            return;
+        }
         // Remove this game's thumbnails.
         foreach (var c in game.Clips)
         {
             try { if (c.ThumbnailFile is not null && File.Exists(c.ThumbnailFile)) File.Delete(c.ThumbnailFile); } catch { }
         }
-        // This save is not wrapped, unlike SaveQuietly, so an error here leaves the game gone in
-        // memory but still on disk.
-        SeasonLibraryStore.Save(_library);
         RefreshGames();
     }
 

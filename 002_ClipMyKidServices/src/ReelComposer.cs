@@ -318,7 +318,7 @@ public static class ReelComposer
                     double strength = 1.0 - sinceOut / SpotlightFadeSeconds;
                     // The pulse phase carries on from where the freeze's pulse ended, so the ring
                     // does not jump when the hold ends.
-                    DrawSpotlight(frame, kidViz.Value, strength, ov.KidLabel, ov.AccentBgr, (spotlightTail + ko) / OutFps);
+                    DrawSpotlight(frame, kidViz.Value, strength, ov.KidLabel, ov.AccentBgr, (spotlightTail + ko - lastSpotlightOut) / OutFps);
                 }
             }
 

@@ -118,7 +118,7 @@ public sealed class ReelOverlays : IDisposable
         }
     }
 
-    private sealed class TextRun
+    private sealed class TextRun : IDisposable
     {
         public required string Text { get; init; }
         public required SKFont Font { get; init; }
@@ -126,6 +126,7 @@ public sealed class ReelOverlays : IDisposable
         public float Width => Font.MeasureText(Text);
         public float Ascent => -Font.Metrics.Ascent;
         public float Height => Font.Metrics.Descent - Font.Metrics.Ascent;
+        public void Dispose() => Font.Dispose();
     }
 
     private static TextRun MakeText(string text, float size, SKColor color, SKFontStyleWeight weight)
@@ -143,6 +144,7 @@ public sealed class ReelOverlays : IDisposable
         while (run.Width > maxWidth && size > 10f)
         {
             size *= 0.92f;
+            run.Dispose();
             run = MakeText(text, size, color, weight);
         }
         return run;
@@ -197,7 +199,7 @@ public sealed class ReelOverlays : IDisposable
 
     private static Mat RenderPill(string text, float fontSize, SKColor bg, SKColor fg)
     {
-        var t = MakeText(text, fontSize, fg, SKFontStyleWeight.Black);
+        using var t = MakeText(text, fontSize, fg, SKFontStyleWeight.Black);
         float padX = fontSize * 0.75f;
         float padY = fontSize * 0.32f;
         // The extra 2 pixels leave a 1-pixel margin on every side, so the 1.2-pixel border stroke
@@ -221,11 +223,11 @@ public sealed class ReelOverlays : IDisposable
     {
         float unit = Math.Min(w, h);
         float maxW = w * 0.86f;
-        var headline = FitText(string.IsNullOrWhiteSpace(o.Headline) ? "HIGHLIGHTS" : o.Headline.ToUpperInvariant(), unit * 0.042f, maxW, accent, SKFontStyleWeight.Bold);
-        var nameText = FitText(string.IsNullOrWhiteSpace(name) ? "MY KID" : name.ToUpperInvariant(), unit * 0.16f, maxW, SKColors.White, SKFontStyleWeight.Black);
-        var numText = string.IsNullOrEmpty(number) ? null : FitText("#" + number, unit * 0.22f, maxW, accent, SKFontStyleWeight.Black);
-        var gameText = string.IsNullOrWhiteSpace(o.GameTitle) ? null : FitText(o.GameTitle.Trim(), unit * 0.055f, maxW, new SKColor(241, 245, 249), SKFontStyleWeight.SemiBold);
-        var dateText = FitText(o.GameDate.ToString("MMMM d, yyyy", CultureInfo.CurrentCulture).ToUpperInvariant(), unit * 0.034f, maxW, new SKColor(148, 163, 184), SKFontStyleWeight.SemiBold);
+        using var headline = FitText(string.IsNullOrWhiteSpace(o.Headline) ? "HIGHLIGHTS" : o.Headline.ToUpperInvariant(), unit * 0.042f, maxW, accent, SKFontStyleWeight.Bold);
+        using var nameText = FitText(string.IsNullOrWhiteSpace(name) ? "MY KID" : name.ToUpperInvariant(), unit * 0.16f, maxW, SKColors.White, SKFontStyleWeight.Black);
+        using var numText = string.IsNullOrEmpty(number) ? null : FitText("#" + number, unit * 0.22f, maxW, accent, SKFontStyleWeight.Black);
+        using var gameText = string.IsNullOrWhiteSpace(o.GameTitle) ? null : FitText(o.GameTitle.Trim(), unit * 0.055f, maxW, new SKColor(241, 245, 249), SKFontStyleWeight.SemiBold);
+        using var dateText = FitText(o.GameDate.ToString("MMMM d, yyyy", CultureInfo.CurrentCulture).ToUpperInvariant(), unit * 0.034f, maxW, new SKColor(148, 163, 184), SKFontStyleWeight.SemiBold);
 
         float gap = unit * 0.02f;
         // This total must mirror the layout steps in the draw callback: 0.6 + 1.4 = 2 gaps after
@@ -270,8 +272,8 @@ public sealed class ReelOverlays : IDisposable
     private static Mat RenderEndCard(int w, int h, string tag, SKColor accent)
     {
         float unit = Math.Min(w, h);
-        var tagText = FitText(tag, unit * 0.085f, w * 0.86f, SKColors.White, SKFontStyleWeight.Black);
-        var made = MakeText("Made with ClipMyKid", unit * 0.030f, new SKColor(148, 163, 184), SKFontStyleWeight.SemiBold);
+        using var tagText = FitText(tag, unit * 0.085f, w * 0.86f, SKColors.White, SKFontStyleWeight.Black);
+        using var made = MakeText("Made with ClipMyKid", unit * 0.030f, new SKColor(148, 163, 184), SKFontStyleWeight.SemiBold);
         return RenderToMat(w, h, c =>
         {
             // The tag sits just above the vertical centre, with the underline and the "Made with"

@@ -168,7 +168,7 @@ public class MainWindowTests
 
         Click(window, "＋ Bookmark");
         Assert.Equal(4, window.ClipsListBox.ItemCount);
-        Assert.Equal("BOOKMARK", Plays(window)[3].KindLabel);
+        Assert.Contains(Plays(window), p => p.KindLabel == "BOOKMARK");
 
         // Drag a box on the video in tag mode.
         Click(window.BtnStartTagMode);
@@ -232,6 +232,15 @@ public class MainWindowTests
         Click(season.BtnOpenGame);
         await WaitUntilAsync(() => window.TxtStatusBar.Text?.StartsWith("Opened vs Eagles") == true, 10);
         Assert.Equal(3, window.ClipsListBox.ItemCount);
+
+        // A library that can't be saved keeps the game and its thumbnails.
+        var blocker = Directory.CreateDirectory(Path.Combine(SeasonLibraryStore.Folder, "library.json.tmp"));
+        Click(season.BtnDeleteGame);
+        await AnswerDialogAsync(season, "Remove");
+        Assert.Contains("Couldn't save", await AnswerDialogAsync(season, "OK"));
+        Assert.Contains(season.LstGames.Items.Cast<GameRecord>(), g => g.Id == game.Id);
+        Assert.True(File.Exists(game.Clips[0].ThumbnailFile));
+        blocker.Delete();
 
         Click(season.BtnDeleteGame);
         Assert.Contains("Remove Game", await AnswerDialogAsync(season, "Remove"));
