@@ -1,4 +1,3 @@
-// File: src/ClipMyKid.Core/Services/SampleFootageGenerator.cs
 using OpenCvSharp;
 
 namespace ClipMyKid.Services;
@@ -46,19 +45,19 @@ public static class SampleFootageGenerator
 
             var homeTeamColor = new Scalar(210, 95, 25);
             var awayTeamColor = new Scalar(45, 45, 205);
-            var homeNumberColor = new Scalar(238, 238, 238);
-            var awayNumberColor = new Scalar(35, 35, 40);
+            var homeShortsColor = new Scalar(238, 238, 238);
+            var awayShortsColor = new Scalar(35, 35, 40);
 
             var players = new List<SimPlayer>
             {
-                new SimPlayer("12", homeTeamColor, homeNumberColor, true,  460, 290,  0.0),
-                new SimPlayer("7",  homeTeamColor, homeNumberColor, false, 310, 220, 1.3),
-                new SimPlayer("4",  homeTeamColor, homeNumberColor, false, 230, 360, 2.5),
-                new SimPlayer("9",  homeTeamColor, homeNumberColor, false, 640, 240, 3.8),
-                new SimPlayer("10", awayTeamColor, awayNumberColor, false, 520, 270, 0.7),
-                new SimPlayer("5",  awayTeamColor, awayNumberColor, false, 690, 330, 2.1),
-                new SimPlayer("8",  awayTeamColor, awayNumberColor, false, 390, 380, 4.2),
-                new SimPlayer("23", awayTeamColor, awayNumberColor, false, 760, 260, 5.1)
+                new SimPlayer("12", homeTeamColor, homeShortsColor, true,  460, 290,  0.0),
+                new SimPlayer("7",  homeTeamColor, homeShortsColor, false, 310, 220, 1.3),
+                new SimPlayer("4",  homeTeamColor, homeShortsColor, false, 230, 360, 2.5),
+                new SimPlayer("9",  homeTeamColor, homeShortsColor, false, 640, 240, 3.8),
+                new SimPlayer("10", awayTeamColor, awayShortsColor, false, 520, 270, 0.7),
+                new SimPlayer("5",  awayTeamColor, awayShortsColor, false, 690, 330, 2.1),
+                new SimPlayer("8",  awayTeamColor, awayShortsColor, false, 390, 380, 4.2),
+                new SimPlayer("23", awayTeamColor, awayShortsColor, false, 760, 260, 5.1)
             };
 
             // 720 frames at 24 fps gives 30 seconds, so time runs from 0.0 to 29.958.
