@@ -49,20 +49,20 @@ namespace ClipMyKid.Services
                 var text = ch.ToString();
                 foreach (var (font, scale, thick) in fonts)
                 {
-                    using var base64 = new Mat(64, 64, MatType.CV_8UC1, Scalar.Black);
+                    using var baseMat = new Mat(64, 64, MatType.CV_8UC1, Scalar.Black);
                     var ts = Cv2.GetTextSize(text, font, scale, thick, out _);
-                    var org = new Point((base64.Width - ts.Width) / 2, (base64.Height + ts.Height) / 2);
+                    var org = new Point((baseMat.Width - ts.Width) / 2, (baseMat.Height + ts.Height) / 2);
                     // The clamps keep glyphs inside the canvas when the text is wider or taller
                     // than the centred origin allows.
-                    Cv2.PutText(base64, text, new Point(Math.Max(2, org.X), Math.Max(ts.Height + 2, org.Y)), font, scale, Scalar.White, thick, LineTypes.AntiAlias);
+                    Cv2.PutText(baseMat, text, new Point(Math.Max(2, org.X), Math.Max(ts.Height + 2, org.Y)), font, scale, Scalar.White, thick, LineTypes.AntiAlias);
                     using var pos = new Mat();
-                    Cv2.FindNonZero(base64, pos);
+                    Cv2.FindNonZero(baseMat, pos);
                     // A fallback box is used only if nothing was drawn, so the crop below never
                     // receives an empty rectangle.
                     var bb = pos.Empty() ? new Rect(12, 8, 40, 48) : Cv2.BoundingRect(pos);
                     bb.Inflate(2, 2);
-                    bb = bb.Intersect(new Rect(0, 0, base64.Width, base64.Height));
-                    using var crop = new Mat(base64, bb);
+                    bb = bb.Intersect(new Rect(0, 0, baseMat.Width, baseMat.Height));
+                    using var crop = new Mat(baseMat, bb);
                     var rsz = new Mat();
                     // 28x44 must match the size ClassifySingleDigit resizes candidates to, or
                     // MatchTemplate would return a shifted response map rather than one score.
@@ -125,7 +125,7 @@ namespace ClipMyKid.Services
             Rect playerBox,
             string targetNumber,
             ClipMyKid.Models.NumberPolarity polarity,
-            bool allowWinOcr)
+            bool allowPlatformOcr)
         {
             targetNumber = NormalizeDigitsOnly(targetNumber);
             if (string.IsNullOrEmpty(targetNumber)) return (0, null, null);
@@ -167,7 +167,7 @@ namespace ClipMyKid.Services
             foreach (var th in thresholds)
             {
                 using var binary = new Mat();
-                Cv2.Threshold(enhanced, binary, 0, 255, (ThresholdTypes)((int)th | (int)ThresholdTypes.Otsu));
+                Cv2.Threshold(enhanced, binary, 0, 255, th | ThresholdTypes.Otsu);
                 // A 5-pixel black frame detaches shapes touching the edge from the image border,
                 // so the edge filter can drop them.
                 Cv2.Rectangle(binary, new Rect(0, 0, binary.Width, binary.Height), Scalar.Black, 5);
@@ -221,17 +221,17 @@ namespace ClipMyKid.Services
                 unionRect = unionRect.Intersect(new Rect(0, 0, binary.Width, binary.Height));
 
                 double fullTemplateScore = 0;
-                List<Mat>? fonts;
+                List<Mat>? templates;
                 lock (_tplLock)
                 {
-                    _fullNumberTemplates.TryGetValue(targetNumber, out fonts);
+                    _fullNumberTemplates.TryGetValue(targetNumber, out templates);
                 }
-                if (unionRect.Width >= 10 && unionRect.Height >= 16 && fonts != null)
+                if (unionRect.Width >= 10 && unionRect.Height >= 16 && templates != null)
                 {
                     using var unionMat = new Mat(binary, unionRect);
                     using var sized = new Mat();
                     Cv2.Resize(unionMat, sized, new Size(44, 48), 0, 0, InterpolationFlags.Cubic);
-                    foreach (var tpl in fonts)
+                    foreach (var tpl in templates)
                     {
                         using var res = new Mat();
                         Cv2.MatchTemplate(sized, tpl, res, TemplateMatchModes.CCoeffNormed);
@@ -267,13 +267,13 @@ namespace ClipMyKid.Services
                     bestText = result == targetNumber ? "#" + targetNumber : "#" + result;
                 }
 
-                // Windows OCR is expensive per call; only invoke when the heuristic path is already getting close.
-                if (allowWinOcr && PlatformTextReader != null && bestScore >= 0.48)
+                // The platform reader is expensive per call; only invoke when the heuristic path is already getting close.
+                if (allowPlatformOcr && PlatformTextReader != null && bestScore >= 0.48)
                 {
-                    var ocrCorrected = await RunPlatformOcrAsync(binary);
-                    if (!string.IsNullOrWhiteSpace(ocrCorrected))
+                    var ocrText = await RunPlatformOcrAsync(binary);
+                    if (!string.IsNullOrWhiteSpace(ocrText))
                     {
-                        var ocrNorm = NormalizeCommonOcrDigitConfusions(ocrCorrected);
+                        var ocrNorm = NormalizeCommonOcrDigitConfusions(ocrText);
                         // A confirmed read stops trying the other polarity, since nothing can
                         // outscore it there.
                         if (ocrNorm == targetNumber || ocrNorm.Contains(targetNumber, StringComparison.Ordinal))
@@ -294,8 +294,8 @@ namespace ClipMyKid.Services
             {
                 using var binary = new Mat();
                 Cv2.Resize(enhanced, binary, new Size(192, 192), 0, 0, InterpolationFlags.Cubic);
-                var ocrCorrected = await RunPlatformOcrAsync(binary) ?? "";
-                var ocr = NormalizeCommonOcrDigitConfusions(ocrCorrected);
+                var ocrText = await RunPlatformOcrAsync(binary) ?? "";
+                var ocr = NormalizeCommonOcrDigitConfusions(ocrText);
                 if (ocr.Length > 0 && ocr.Contains(targetNumber, StringComparison.Ordinal))
                 {
                     bestScore = Math.Max(bestScore, 0.95);
