@@ -22,7 +22,7 @@ public static class ReelComposer
     private const double OutFps = 30.0;
     private const double TitleSeconds = 2.4;
     private const double EndSeconds = 1.8;
-    private const double FreezeSeconds = 0.7;       // play's closing beat
+    private const double FreezeSeconds = 0.7;       // spotlight hold when the kid is found
     private const double SpotlightFadeSeconds = 0.7;
     private const double CaptionSeconds = 2.0;      // how long the karaoke card stays up
     private const double ReplayHalfWindow = 1.0;    // seconds around the peak in the replay
@@ -215,8 +215,8 @@ public static class ReelComposer
         {
             background.CopyTo(frame);
             // overlay fades in over the first ~0.33 s
-            double zoom = Math.Clamp(k / 10.0, 0, 1);
-            BlendOverlay(frame, overlay, 0, 0, zoom);
+            double opacity = Math.Clamp(k / 10.0, 0, 1);
+            BlendOverlay(frame, overlay, 0, 0, opacity);
             ApplyFade(frame, k, n, fadeFrames);
             ctx.Write(frame);
         }
@@ -248,8 +248,8 @@ public static class ReelComposer
         int fadeFrames = o.SmoothFades ? 7 : 0; // ~0.23 s
 
         bool havePixels = false;
-        // 21 frames at 30 fps matches FreezeSeconds of 0.7 s.
-        int spotlightTail = 21; // ~0.7 s freeze with the full spotlight when the kid is found
+        // 0.7 s at 30 fps is 21 frames of freeze with the full spotlight.
+        int spotlightTail = (int)(FreezeSeconds * OutFps);
         bool waitingForKid = spotlight && track.Count > 0;
         int lastSpotlightOut = -1;
 
@@ -297,9 +297,8 @@ public static class ReelComposer
                     for (int k = 0; k < spotlightTail; k++)
                     {
                         frame.CopyTo(faded);
-                        double visual = ko / OutFps;
-                        DrawSpotlight(faded, kidViz.Value, 1.0, ov.KidLabel, ov.AccentBgr, (k) / OutFps);
-                        if (caption is not null && visual < CaptionSeconds)
+                        DrawSpotlight(faded, kidViz.Value, 1.0, ov.KidLabel, ov.AccentBgr, k / OutFps);
+                        if (caption is not null && beat < CaptionSeconds)
                             BlendOverlay(faded, caption, 24, 24, 1.0);
                         // A fade-in is applied only when the freeze is the very first output
                         // frame. int.MaxValue turns off the fade-out ramp for the freeze.
@@ -414,20 +413,20 @@ public static class ReelComposer
             Cv2.Circle(frame, center, ringR, ring, Math.Max(3, frame.Width / 220), LineTypes.AntiAlias);
             var arrow = new Scalar(accent.Val0, accent.Val1, accent.Val2);
             int tip = center.Y - radius - 6;
-            int base_ = Math.Max(14, frame.Width / 45);
+            int arrowBase = Math.Max(14, frame.Width / 45);
             var arrowPts = new[]
             {
                 new Point(center.X, tip),
-                new Point(center.X - base_ * 0.7, tip - base_),
-                new Point(center.X + base_ * 0.7, tip - base_),
+                new Point(center.X - arrowBase * 0.7, tip - arrowBase),
+                new Point(center.X + arrowBase * 0.7, tip - arrowBase),
             };
             // The arrow is skipped when its base would go off the top of the frame.
-            if (tip - base_ > 0)
+            if (tip - arrowBase > 0)
                 Cv2.FillConvexPoly(frame, arrowPts, arrow, LineTypes.AntiAlias);
 
             // label above the ring: prefer above the arrow, but keep it fully on-canvas
             int lx = center.X - label.Width / 2;
-            int ly = tip - base_ - label.Height - 4;
+            int ly = tip - arrowBase - label.Height - 4;
             lx = Math.Clamp(lx, 8, Math.Max(8, frame.Width - label.Width - 8));
             // When there is no room above, the label drops below the ring, but never past the
             // bottom margin.
@@ -590,9 +589,9 @@ public static class ReelComposer
 
         try
         {
-            var h264 = new VideoWriter(path, VideoWriter.FourCC('m', 'p', '4', 'v'), fps, size, true);
-            if (h264.IsOpened()) return h264;
-            h264.Dispose();
+            var mp4v = new VideoWriter(path, VideoWriter.FourCC('m', 'p', '4', 'v'), fps, size, true);
+            if (mp4v.IsOpened()) return mp4v;
+            mp4v.Dispose();
         }
         catch { }
 
