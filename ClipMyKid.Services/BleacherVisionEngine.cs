@@ -496,10 +496,9 @@ public sealed class BleacherVisionEngine : IDisposable
 
                     double elapsedSec = Math.Max(0.05, stopwatch.Elapsed.TotalSeconds);
                     double processFps = frameIdx / elapsedSec;
-                    double timeSec = timestampSec;
                     double percent = Math.Clamp(((double)frameIdx / totalFrames) * 100.0, 0.0, 100.0);
-                    double mediaSecondsPerSecond = timeSec / elapsedSec;
-                    double remainingMediaSeconds = Math.Max(0, (totalFrames / fps) - timeSec);
+                    double mediaSecondsPerSecond = timestampSec / elapsedSec;
+                    double remainingMediaSeconds = Math.Max(0, (totalFrames / fps) - timestampSec);
                     double etaTimeRemaining = mediaSecondsPerSecond > 0.01
                         ? remainingMediaSeconds / mediaSecondsPerSecond
                         : 0;
@@ -509,7 +508,7 @@ public sealed class BleacherVisionEngine : IDisposable
                         ProgressPercent = percent,
                         CurrentFrame = frameIdx,
                         TotalFrames = totalFrames,
-                        CurrentTimeSeconds = timeSec,
+                        CurrentTimeSeconds = timestampSec,
                         ProcessingFps = processFps,
                         EtaSeconds = etaTimeRemaining,
                         LatestTelemetry = telemetry,
@@ -701,7 +700,7 @@ public sealed class BleacherVisionEngine : IDisposable
                     ? (seg.isAction ? $"#{profile.JerseyNumber} OCR + Ball Touch" : $"#{profile.JerseyNumber} Jersey OCR Lock")
                     : (seg.isAction ? "Visual Lock + High Action" : "Visual + Kit Track");
                 
-                var tracklet = new System.Collections.Generic.List<TrackPoint>();
+                var tracklet = new List<TrackPoint>();
                 // Track points use a looser threshold, never below 0.42, and a 0.5 s margin, so
                 // the track can extend slightly beyond the detection span.
                 double trackletThreshold = Math.Max(0.42, profile.SensitivityThreshold - 0.12);
