@@ -318,7 +318,7 @@ namespace ClipMyKid.Desktop
                 PeakConfidence = 1.0,
                 HasOcrConfirmation = true,
                 TriggerSummary = "Parent bookmark",
-                ThumbnailJpeg = bookmarkThumb ?? null
+                ThumbnailJpeg = bookmarkThumb
             };
 
             // The bookmark goes in start order, so previous/next play finds it in its place.

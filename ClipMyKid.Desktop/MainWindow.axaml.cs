@@ -15,8 +15,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using DrawingPoint = Avalonia.Point;
-using DrawingRect = Avalonia.Rect;
-using DrawingSize = Avalonia.Size;
 using Window = Avalonia.Controls.Window;
 using OpenCvSharp;
 using ClipMyKid.Models;

@@ -64,11 +64,11 @@ public partial class SeasonWindow : Window
 
         int totalClips = games.Sum(g => g.Clips.Count);
         double totalSeconds = games.Sum(g => g.Clips.Sum(c => c.DurationSeconds));
-        int favIn = games.Sum(g => g.Clips.Count(c => c.IsFavorite));
+        int favorites = games.Sum(g => g.Clips.Count(c => c.IsFavorite));
 
         TxtSeasonStats.Text = kid is null
             ? "Save a scanned game to start your season."
-            : $"{kid.DisplayName}  •  {games.Count} games  •  {totalClips} plays  •  {favIn} favorites  •  {totalSeconds / 60.0:0.0} min of highlights";
+            : $"{kid.DisplayName}  •  {games.Count} games  •  {totalClips} plays  •  {favorites} favorites  •  {totalSeconds / 60.0:0.0} min of highlights";
 
         RefreshPlays();
         UpdateHint();
@@ -168,7 +168,7 @@ public partial class SeasonWindow : Window
             all = all.Where(x => x.Clip.IsFavorite).ToList();
         // Before the slider exists this falls back to 10, which matches its starting value in the
         // markup.
-        var pool = (int)(SliderTopN?.Value ?? 10);
+        var topN = (int)(SliderTopN?.Value ?? 10);
 
         // Favorites sort first, so with N at 10 and 12 favorites, only 10 favorites are kept and
         // no scored plays make it in. The score is peak confidence plus 0.05 with action and 0.03
@@ -176,7 +176,7 @@ public partial class SeasonWindow : Window
         return all
             .OrderByDescending(x => x.Clip.IsFavorite)
             .ThenByDescending(x => x.Clip.PeakConfidence + (x.Clip.HasAction ? 0.05 : 0) + (x.Clip.HasOcr ? 0.03 : 0))
-            .Take(pool)
+            .Take(topN)
             .OrderBy(x => x.Game.Date).ThenBy(x => x.Game.VideoParts.FindIndex(p => string.Equals(p, x.Clip.SourcePath, StringComparison.OrdinalIgnoreCase))) // chronological, game by game
             .ThenBy(x => x.Clip.StartSeconds)
             .ToList();
